@@ -29,7 +29,6 @@ public static class ModernWakeupSetup {
     private const string TrialStartedValueName = "TrialStarted";
     private static readonly TimeSpan TrialLength = TimeSpan.FromDays(30);
 
-    private static Guid _systemClass = new("4d36e97d-e325-11ce-bfc1-08002be10318");
     private const uint DigcfAllClasses = 0x4;
     private const uint SpdrpHardwareId = 0x1;
     private const uint SpdrpService = 0x4;
@@ -42,6 +41,9 @@ public static class ModernWakeupSetup {
     private const uint ServiceDelete = 0x10000;
     private const int ErrorServiceDoesNotExist = 1060;
     private const int ErrorServiceMarkedForDelete = 1072;
+
+    // The System device class; passed by reference to SetupAPI.
+    private static Guid _systemClass = new("4d36e97d-e325-11ce-bfc1-08002be10318");
 
     /// <summary>The allowlist that the driver reads.</summary>
     public static string InstalledAllowlistPath { get; } = Path.Combine(
@@ -222,7 +224,7 @@ public static class ModernWakeupSetup {
         }
     }
 
-    /// <summary>A string or multi-string property, its entries split by NUL; null when unset.</summary>
+    /// <summary>A string or multi-string property, its entries apart by NUL; null when unset.</summary>
     private static string? GetDeviceProperty(IntPtr devices, ref SpDevinfoData device, uint property) {
         SetupDiGetDeviceRegistryPropertyW(devices, ref device, property, out _, null, 0, out int size);
         var buffer = new byte[size];
